@@ -12,10 +12,10 @@ using UnityEngine.Video;
 
 public class LauncherUI : MonoBehaviour
 {
-    private const string FIREBASE_DB = "https://launcher-db.example/";
+    private static readonly string FIREBASE_DB = Environment.GetEnvironmentVariable("FIREBASE_DB") ?? "https://launcher-db.example/";
     private const string WARHALL = "WARHALLLAUNCHER";
     private const string VERSION = "102";
-    private const string WARHALL_URL  = FIREBASE_DB + WARHALL + "/" + VERSION;
+    private static readonly string WARHALL_URL  = FIREBASE_DB + WARHALL + "/" + VERSION;
 
     private WarhallData cachedFireBaseData;
     private GameData _latestGameData;

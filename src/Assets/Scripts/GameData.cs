@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class GameData
+{
+    public string Version;
+}
