@@ -1,6 +1,7 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -14,7 +15,7 @@ using Xunit;
 public class LauncherTests
 {
     private static readonly string _url;
-    private static readonly List<string> _requested = new List<string>();
+    private static readonly ConcurrentQueue<string> _requested = new ConcurrentQueue<string>();
     private static string _server;
     private readonly string _root = Directory.CreateTempSubdirectory().FullName;
 
@@ -46,14 +47,12 @@ public class LauncherTests
         }
         string record = Path.Combine(_server, "WARHALLLAUNCHER/102.json");
         File.WriteAllText(record, File.ReadAllText(record).Replace("http://127.0.0.1:8000", _url.TrimEnd('/')));
-        lock (_requested)
-            _requested.Clear();
+        _requested.Clear();
     }
 
     private static void Serve(HttpListenerContext context)
     {
-        lock (_requested)
-            _requested.Add(context.Request.Url.AbsolutePath);
+        _requested.Enqueue(context.Request.Url.AbsolutePath);
         string file = Path.Combine(_server, context.Request.Url.AbsolutePath.TrimStart('/'));
         if (File.Exists(file))
             context.Response.OutputStream.Write(File.ReadAllBytes(file));
@@ -69,6 +68,12 @@ public class LauncherTests
         SystemInfo.operatingSystem = os;
         Application.persistentDataPath = Path.Combine(_root, "save", "Launcher");
         return Program.MakeScreen();
+    }
+
+    private void Install(string path, string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_root, path)));
+        File.WriteAllText(Path.Combine(_root, path), text);
     }
 
     private static void RunUntil(Func<bool> done)
@@ -88,5 +93,147 @@ public class LauncherTests
         launcher._downloadUI.SetActive(true);
         launcher._totalProgressBar.value = 0.426f;
         RunUntil(() => launcher._totalProgressBar.GetComponent<Text>().text == "43%");
+    }
+
+    [Fact]
+    public void StartUpWithoutTheLauncherRecordLogsTheErrorAndGoesNoFurther()
+    {
+        File.Delete(Path.Combine(_server, "WARHALLLAUNCHER/102.json"));
+        TextWriter console = Console.Out;
+        StringWriter log = new StringWriter();
+        Console.SetOut(log);
+        LauncherUI launcher = Start();
+        try
+        {
+            RunUntil(() => log.ToString().Contains("Error While Sending: HTTP/1.1 404"));
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        Assert.Equal("", launcher._versionLabel.text);
+        Assert.Equal(new[] { "/WARHALLLAUNCHER/102.json" }, _requested);
+    }
+
+    [Fact]
+    public void InstalledVersionsShowTheLauncherVersionAndPlayTheCurrentGameWithoutDownload()
+    {
+        Install("Launcher/Launcher_Data/launcher.json", "{\"Version\": \"2.3\"}");
+        Install("Warhall_Data/version.json", "{\"Version\": \"1.01\"}");
+        LauncherUI launcher = Start();
+        RunUntil(() => launcher._play.gameObject.activeSelf);
+        Assert.Equal("2.3", launcher._versionLabel.text);
+        Assert.DoesNotContain(_requested, path => path.StartsWith("/Windows/"));
+    }
+
+    [Fact]
+    public void InstalledVersionsOnMacReadTheFileBesideTheAppAndDeleteTheStaleDataFolder()
+    {
+        Install("Launcher.app/launcher.json", "{\"Version\": \"2.3\"}");
+        Install("Warhall_Data/level1.txt", "stale");
+        LauncherUI launcher = Start("Mac OS X");
+        RunUntil(() => launcher._play.gameObject.activeSelf);
+        Assert.Equal("2.3", launcher._versionLabel.text);
+        Assert.False(Directory.Exists(Path.Combine(_root, "Warhall_Data")));
+    }
+
+    [Fact]
+    public void UpdateDownloadsTheMissingAndChangedFilesAndSavesTheVersion()
+    {
+        Install("Warhall.exe", File.ReadAllText(Path.Combine(_server, "Windows/Warhall.exe")));
+        Install("Warhall_Data/level1.txt", "changed");
+        LauncherUI launcher = Start();
+        RunUntil(() => launcher._play.gameObject.activeSelf);
+        Assert.Equal(new[] { "/Windows/Warhall_Data/level1.txt", "/Windows/Warhall_Data/level2.txt" }, _requested.Where(path => path.StartsWith("/Windows/")));
+        foreach (string file in new[] { "Warhall_Data/level1.txt", "Warhall_Data/level2.txt" })
+            Assert.Equal(File.ReadAllText(Path.Combine(_server, "Windows", file)), File.ReadAllText(Path.Combine(_root, file)));
+        Assert.Equal(1, launcher._totalProgressBar.value);
+        Assert.Contains("\"1.01\"", File.ReadAllText(Path.Combine(_root, "Warhall_Data/version.json")));
+    }
+
+    [Fact]
+    public void UpdateUnderMaintenanceShowsTheMaintenanceText()
+    {
+        File.WriteAllText(Path.Combine(_server, "WARHALLLAUNCHER/102/version.json"), "{\"Version\": \"U\"}");
+        LauncherUI launcher = Start();
+        RunUntil(() => launcher._feedbackText.text == "Under maintenance. We will be back soon.");
+        Assert.DoesNotContain("/hashes/Windows/hashes.json", _requested);
+    }
+
+    [Fact]
+    public void UpdateWithTheLatestVersionUnreachableShowsServerUnreachable()
+    {
+        File.Delete(Path.Combine(_server, "WARHALLLAUNCHER/102/version.json"));
+        LauncherUI launcher = Start();
+        RunUntil(() => launcher._feedbackText.text == "Server unreachable");
+    }
+
+    [Fact]
+    public void RetryAfterAFileWithAWrongHashDownloadsAgain()
+    {
+        string level = Path.Combine(_server, "Windows/Warhall_Data/level1.txt");
+        string text = File.ReadAllText(level);
+        File.WriteAllText(level, "corrupt");
+        LauncherUI launcher = Start();
+        RunUntil(() => launcher._retry.gameObject.activeSelf);
+        Assert.False(launcher._play.gameObject.activeSelf);
+        File.WriteAllText(level, text);
+        PlayerLoop.Invoke(launcher.RetryDownload);
+        Assert.False(launcher._retry.gameObject.activeSelf);
+        RunUntil(() => launcher._play.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void UpdateClearsAFileStandingWhereAFolderMustBe()
+    {
+        Install("Warhall_Data", "a file");
+        LauncherUI launcher = Start();
+        RunUntil(() => launcher._play.gameObject.activeSelf);
+        Assert.True(File.Exists(Path.Combine(_root, "Warhall_Data/level1.txt")));
+    }
+
+    [Fact]
+    public void AnnouncementImageIsFittedToItsPanel()
+    {
+        LauncherUI launcher = Start();
+        RunUntil(() => launcher._announcementImage.sprite != null);
+        Assert.Contains("image 666x500", Program.Describe(launcher));
+    }
+
+    [Fact]
+    public void AnnouncementWithoutTheImageShowsTheVideoFittedToItsTexture()
+    {
+        File.Delete(Path.Combine(_server, "media/announcement.png"));
+        LauncherUI launcher = Start();
+        RunUntil(() => launcher._announcmentVideo.activeSelf);
+        Assert.Contains("video " + _url + "media/announcement.mp4 800x450", Program.Describe(launcher));
+    }
+
+    [Fact]
+    public void PlayOnMacStartsTheGameMadeExecutableAndQuits()
+    {
+        LauncherUI launcher = Start("Mac OS X");
+        string game = Path.Combine(_root, "Warhall.app/Contents/MacOS/Warhall");
+        RunUntil(() => launcher._play.gameObject.activeSelf && File.GetUnixFileMode(game).HasFlag(UnixFileMode.UserExecute));
+        PlayerLoop.Invoke(launcher.LaunchGame);
+        Assert.True(PlayerLoop.quit);
+    }
+
+    [Fact]
+    public void CleanInstallKeepsOnlyTheSaveAndDownloadsEveryFileAgain()
+    {
+        Install("Warhall_Data/version.json", "{\"Version\": \"1.01\"}");
+        foreach (string file in new[] { "Warhall.exe", "Warhall_Data/level1.txt", "Warhall_Data/level2.txt" })
+            Install(file, File.ReadAllText(Path.Combine(_server, "Windows", file)));
+        Install("save/Warhall/gamesave.save", "save");
+        Install("save/Warhall/options.ini", "options");
+        Install("save/Warhall/cache/level1", "cache");
+        LauncherUI launcher = Start();
+        RunUntil(() => launcher._play.gameObject.activeSelf);
+        Assert.Empty(_requested.Where(path => path.StartsWith("/Windows/")));
+        PlayerLoop.Invoke(launcher.CleanInstall);
+        RunUntil(() => launcher._play.gameObject.activeSelf);
+        Assert.Equal(new[] { Path.Combine(_root, "save/Warhall/gamesave.save") }, Directory.GetFileSystemEntries(Path.Combine(_root, "save/Warhall")));
+        Assert.Equal(3, _requested.Count(path => path.StartsWith("/Windows/")));
     }
 }
