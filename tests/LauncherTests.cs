@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -17,6 +16,7 @@ public class LauncherTests
     private static readonly string _url;
     private static readonly ConcurrentQueue<string> _requested = new ConcurrentQueue<string>();
     private static string _server;
+    private static int _pause;
     private readonly string _root = Directory.CreateTempSubdirectory().FullName;
 
     static LauncherTests()
@@ -29,11 +29,11 @@ public class LauncherTests
         listener.Prefixes.Add(_url);
         listener.Start();
         Environment.SetEnvironmentVariable("FIREBASE_DB", _url);
-        Task.Run(async () =>
+        new Thread(() =>
         {
             while (true)
-                Serve(await listener.GetContextAsync());
-        });
+                Serve(listener.GetContext());
+        }) { IsBackground = true }.Start();
     }
 
     public LauncherTests()
@@ -48,6 +48,7 @@ public class LauncherTests
         string record = Path.Combine(_server, "WARHALLLAUNCHER/102.json");
         File.WriteAllText(record, File.ReadAllText(record).Replace("http://127.0.0.1:8000", _url.TrimEnd('/')));
         _requested.Clear();
+        _pause = 0;
     }
 
     private static void Serve(HttpListenerContext context)
@@ -55,7 +56,14 @@ public class LauncherTests
         _requested.Enqueue(context.Request.Url.AbsolutePath);
         string file = Path.Combine(_server, context.Request.Url.AbsolutePath.TrimStart('/'));
         if (File.Exists(file))
-            context.Response.OutputStream.Write(File.ReadAllBytes(file));
+        {
+            // Half the body, a pause, then the rest: a download in progress for as long as a test asks.
+            byte[] body = File.ReadAllBytes(file);
+            context.Response.ContentLength64 = body.Length;
+            context.Response.OutputStream.Write(body, 0, body.Length / 2);
+            Thread.Sleep(_pause);
+            context.Response.OutputStream.Write(body, body.Length / 2, body.Length - body.Length / 2);
+        }
         else
             context.Response.StatusCode = 404;
         context.Response.Close();
@@ -142,7 +150,9 @@ public class LauncherTests
     {
         Install("Warhall.exe", File.ReadAllText(Path.Combine(_server, "Windows/Warhall.exe")));
         Install("Warhall_Data/level1.txt", "changed");
+        _pause = 300;
         LauncherUI launcher = Start();
+        RunUntil(() => launcher._fileProgressBar.value > 0 && launcher._fileProgressBar.value < 1);
         RunUntil(() => launcher._play.gameObject.activeSelf);
         Assert.Equal(new[] { "/Windows/Warhall_Data/level1.txt", "/Windows/Warhall_Data/level2.txt" }, _requested.Where(path => path.StartsWith("/Windows/")));
         foreach (string file in new[] { "Warhall_Data/level1.txt", "Warhall_Data/level2.txt" })
