@@ -11,7 +11,7 @@ using Xunit;
 
 // Each test makes the launcher's screen as the example does and drives it with the stand-in's loop,
 // against a server on this machine that serves a copy of stubs/server.
-public class LauncherTests
+public class LauncherTests : IDisposable
 {
     private static readonly string _url;
     private static readonly ConcurrentQueue<string> _requested = new ConcurrentQueue<string>();
@@ -39,9 +39,10 @@ public class LauncherTests
     public LauncherTests()
     {
         _server = Path.Combine(_root, "server");
-        foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "server"), "*", SearchOption.AllDirectories))
+        string shipped = Path.Combine(AppContext.BaseDirectory, "server");
+        foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
         {
-            string copy = Path.Combine(_server, Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "server"), file));
+            string copy = Path.Combine(_server, Path.GetRelativePath(shipped, file));
             Directory.CreateDirectory(Path.GetDirectoryName(copy));
             File.Copy(file, copy);
         }
@@ -50,6 +51,8 @@ public class LauncherTests
         _requested.Clear();
         _pause = 0;
     }
+
+    public void Dispose() => Directory.Delete(_root, true);
 
     private static void Serve(HttpListenerContext context)
     {
