@@ -17,6 +17,7 @@ public class LauncherTests : IDisposable
     private static readonly ConcurrentQueue<string> _requested = new ConcurrentQueue<string>();
     private static string _server;
     private static int _pause;
+    private static bool _down;
     private readonly string _root = Directory.CreateTempSubdirectory().FullName;
 
     static LauncherTests()
@@ -50,6 +51,7 @@ public class LauncherTests : IDisposable
         File.WriteAllText(record, File.ReadAllText(record).Replace("http://127.0.0.1:8000", _url.TrimEnd('/')));
         _requested.Clear();
         _pause = 0;
+        _down = false;
     }
 
     public void Dispose() => Directory.Delete(_root, true);
@@ -58,6 +60,14 @@ public class LauncherTests : IDisposable
     {
         _requested.Enqueue(context.Request.Url.AbsolutePath);
         string file = Path.Combine(_server, context.Request.Url.AbsolutePath.TrimStart('/'));
+        if (_down)
+        {
+            // The headers, then the connection dropped: the network fails while the request runs.
+            context.Response.ContentLength64 = 1;
+            context.Response.OutputStream.Flush();
+            context.Response.Abort();
+            return;
+        }
         if (File.Exists(file))
         {
             // Half the body, a pause, then the rest: a download in progress for as long as a test asks.
@@ -106,17 +116,20 @@ public class LauncherTests : IDisposable
         RunUntil(() => launcher._totalProgressBar.GetComponent<Text>().text == "43%");
     }
 
-    [Fact]
-    public void StartUpWithoutTheLauncherRecordLogsTheErrorAndGoesNoFurther()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void StartUpWithoutTheLauncherRecordLogsTheErrorAndGoesNoFurther(bool networkDown)
     {
         File.Delete(Path.Combine(_server, "WARHALLLAUNCHER/102.json"));
+        _down = networkDown;
         TextWriter console = Console.Out;
         StringWriter log = new StringWriter();
         Console.SetOut(log);
         LauncherUI launcher = Start();
         try
         {
-            RunUntil(() => log.ToString().Contains("Error While Sending: HTTP/1.1 404"));
+            RunUntil(() => log.ToString().Contains(networkDown ? "Error While Sending: " : "Error While Sending: HTTP/1.1 404"));
         }
         finally
         {
@@ -197,12 +210,14 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void UpdateClearsAFileStandingWhereAFolderMustBe()
+    public void UpdateClearsAFileWhereAFolderMustBeAndAFolderWhereAFileMustBe()
     {
         Install("Warhall_Data", "a file");
+        Install("Warhall.exe/old.txt", "a folder");
         LauncherUI launcher = Start();
         RunUntil(() => launcher._play.gameObject.activeSelf);
         Assert.True(File.Exists(Path.Combine(_root, "Warhall_Data/level1.txt")));
+        Assert.True(File.Exists(Path.Combine(_root, "Warhall.exe")));
     }
 
     [Fact]
@@ -233,20 +248,23 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void CleanInstallKeepsOnlyTheSaveAndDownloadsEveryFileAgain()
+    public void CleanInstallKeepsOnlyTheSaveAndDownloadsEveryFileAgainWithOrWithoutThePersistentFolder()
     {
         Install("Warhall_Data/version.json", "{\"Version\": \"1.01\"}");
         foreach (string file in new[] { "Warhall.exe", "Warhall_Data/level1.txt", "Warhall_Data/level2.txt" })
             Install(file, File.ReadAllText(Path.Combine(_server, "Windows", file)));
-        Install("save/Warhall/gamesave.save", "save");
-        Install("save/Warhall/options.ini", "options");
-        Install("save/Warhall/cache/level1", "cache");
         LauncherUI launcher = Start();
         RunUntil(() => launcher._play.gameObject.activeSelf);
         Assert.Empty(_requested.Where(path => path.StartsWith("/Windows/")));
         PlayerLoop.Invoke(launcher.CleanInstall);
         RunUntil(() => launcher._play.gameObject.activeSelf);
-        Assert.Equal(new[] { Path.Combine(_root, "save/Warhall/gamesave.save") }, Directory.GetFileSystemEntries(Path.Combine(_root, "save/Warhall")));
         Assert.Equal(3, _requested.Count(path => path.StartsWith("/Windows/")));
+        Install("save/Warhall/gamesave.save", "save");
+        Install("save/Warhall/options.ini", "options");
+        Install("save/Warhall/cache/level1", "cache");
+        PlayerLoop.Invoke(launcher.CleanInstall);
+        RunUntil(() => launcher._play.gameObject.activeSelf);
+        Assert.Equal(new[] { Path.Combine(_root, "save/Warhall/gamesave.save") }, Directory.GetFileSystemEntries(Path.Combine(_root, "save/Warhall")));
+        Assert.Equal(6, _requested.Count(path => path.StartsWith("/Windows/")));
     }
 }

@@ -31,6 +31,7 @@ namespace UnityEngine.Networking
         public bool chunkedTransfer { get; set; }
         public bool disposeDownloadHandlerOnDispose { get; set; }
         public string error { get; private set; }
+        public bool isNetworkError { get; private set; }
         public bool isHttpError { get; private set; }
         public bool isDone => _operation != null && _operation.isDone;
         public float downloadProgress => _length > 0 ? (float)_received / _length.Value : 0;
@@ -65,6 +66,7 @@ namespace UnityEngine.Networking
             }
             catch (Exception e)
             {
+                isNetworkError = true;
                 error = e.Message;
             }
             finally

@@ -53,7 +53,7 @@ public class LauncherUI : MonoBehaviour
             uwr.timeout = 30;
 
             await uwr.SendWebRequest();
-            if (uwr.isHttpError)
+            if (uwr.isNetworkError || uwr.isHttpError)
             {
                 Debug.Log("Error While Sending: " + uwr.error);
             }
@@ -212,7 +212,7 @@ public class LauncherUI : MonoBehaviour
                                 
                                 if (Directory.Exists(path))
                                 {
-                                    Directory.Delete(path);
+                                    Directory.Delete(path, true);
                                 }
 
                                 try
@@ -431,6 +431,7 @@ public class LauncherUI : MonoBehaviour
         _error = false;
         
         DirectoryInfo directoryInfo = new DirectoryInfo(Application.persistentDataPath + "/../" + cachedFireBaseData.Game);
+        directoryInfo.Create();
         foreach (FileInfo fileInfo in directoryInfo.GetFiles())
         {
             if (fileInfo.Name != "gamesave.save")
