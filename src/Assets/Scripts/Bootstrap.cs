@@ -138,8 +138,7 @@ public class LauncherUI : MonoBehaviour
         yield return new WaitForSeconds(0.1f);
         if (!_error)
         {
-            float bytes = request.downloadProgress;
-            _fileProgressBar.value = bytes;
+            _fileProgressBar.value = request.downloadProgress;
             _coroutine = StartCoroutine(CheckDownloadMsg(file, request));
 
         }
